@@ -1,0 +1,3 @@
+using SystemBinding = System.Runtime.CompilerServices;
+
+[assembly: SystemBinding::InternalsVisibleTo("RenbeNia.Tests")]

@@ -1,0 +1,11 @@
+namespace RenbeNia.Views.Windows;
+
+/// <summary>
+/// Operation that a security block window stopped.
+/// </summary>
+public enum SecurityBlockOperation
+{
+    Launch,
+    Download,
+    Elevation
+}
