@@ -13,10 +13,6 @@ using RenbeNia.Views.Windows;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
 using Application=System.Windows.Application;
-using Button=Wpf.Ui.Controls.Button;
-using MessageBox=Wpf.Ui.Controls.MessageBox;
-using MessageBoxButton=Wpf.Ui.Controls.MessageBoxButton;
-using MessageBoxResult=Wpf.Ui.Controls.MessageBoxResult;
 
 namespace RenbeNia.ViewModels;
 

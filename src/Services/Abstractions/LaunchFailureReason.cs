@@ -9,5 +9,7 @@ public enum LaunchFailureReason
     AccessDenied,
     FileMissing,
     ElevationRequired,
-    Other
+    Other,
+    EasyAntiCheatTampered,
+    SuspectedAntiCheatBlock
 }

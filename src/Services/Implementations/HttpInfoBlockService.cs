@@ -46,7 +46,7 @@ public sealed class HttpInfoBlockService : IInfoBlockService
             // is treated as an image URL.
             var cards = (dto?.Cards ?? new()).Select(c => new InfoCard
             {
-                IconKind = c.IconKind == "icon" ? InfoCardIconKind.MaterialIcon : InfoCardIconKind.ImageUrl,
+                IconKind = c.IconKind == "icon" ? InfoCardIconKind.Icon : InfoCardIconKind.ImageUrl,
                 IconValue = c.IconValue,
                 Title = c.Title,
                 Subtitle = c.Subtitle,

@@ -14,7 +14,6 @@ using RenbeNia.Helpers;
 using RenbeNia.Services.Abstractions;
 using RenbeNia.Services.Security;
 using RenbeNia.Services.Telemetry;
-using Wpf.Ui.Extensions;
 
 namespace RenbeNia.Services.Implementations;
 
