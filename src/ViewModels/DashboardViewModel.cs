@@ -106,6 +106,7 @@ public partial class DashboardViewModel : ObservableObject
 
     partial void OnIsDownloadingChanged(bool value)
     {
+        SwitchBuildCommand.NotifyCanExecuteChanged();
         OnPropertyChanged(nameof(IsReadyToPlay));
         OnPropertyChanged(nameof(IsReadyToDownload));
         OnPropertyChanged(nameof(IsRepairActionable));
@@ -1005,6 +1006,7 @@ public partial class DashboardViewModel : ObservableObject
                 // Already installed - just refresh local manifest
                 await RemoveInactiveComponentFilesAsync(serverManifest, gamePath);
                 await _manifestService.SaveLocalManifestAsync(serverManifest, buildSlug);
+                await RecordInstalledBuildAsync(buildSlug, serverManifest);
                 await CheckGameStatusAsync();
                 return;
             }
@@ -1043,14 +1045,7 @@ public partial class DashboardViewModel : ObservableObject
             await RemoveInactiveComponentFilesAsync(serverManifest, gamePath);
             await _manifestService.SaveLocalManifestAsync(serverManifest, buildSlug);
 
-            // A null slug downloads whatever build the manifest service chooses and leaves
-            // ActiveBuild and InstalledBuilds unchanged.
-            if (buildSlug is not null)
-            {
-                _settingsService.Settings.ActiveBuild = buildSlug;
-                _settingsService.Settings.InstalledBuilds[buildSlug] = serverManifest.Version;
-                await _settingsService.SaveAsync();
-            }
+            await RecordInstalledBuildAsync(buildSlug, serverManifest);
 
             // Cleared only after the manifest and settings are saved. Any failure before this
             // point keeps the install flagged as interrupted.
@@ -1106,6 +1101,68 @@ public partial class DashboardViewModel : ObservableObject
             }
         }
     }
+
+    /// <summary>
+    /// A null slug downloads whatever build the manifest service chooses and leaves ActiveBuild and
+    /// InstalledBuilds unchanged.
+    /// </summary>
+    private async Task RecordInstalledBuildAsync(string? buildSlug, GameManifest serverManifest)
+    {
+        if (buildSlug is null)
+        {
+            return;
+        }
+
+        _settingsService.Settings.ActiveBuild = buildSlug;
+        _settingsService.Settings.InstalledBuilds[buildSlug] = serverManifest.Version;
+        await _settingsService.SaveAsync();
+    }
+
+    /// <summary>
+    /// Switches the installed game to another build through the download flow, so a switch shows
+    /// the same progress, pause, cancel, disk-space check and antivirus guidance as an install.
+    /// Once the new build is recorded as active, the files only the previous build listed are
+    /// removed; a failed or cancelled switch leaves ActiveBuild as it was.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanSwitchBuild))]
+    private async Task SwitchBuildAsync(string buildSlug)
+    {
+        var previousSlug = _settingsService.Settings.ActiveBuild;
+        var previousManifest = await _manifestService.GetLocalManifestAsync(previousSlug);
+
+        await DownloadGameAsync(buildSlug, reuseLocation: true);
+
+        if (_settingsService.Settings.ActiveBuild != buildSlug || previousManifest is null)
+        {
+            return;
+        }
+
+        var newManifest = await _manifestService.GetLocalManifestAsync(buildSlug);
+        if (newManifest is null)
+        {
+            return;
+        }
+
+        try
+        {
+            var removed = await _manifestService.CleanupOrphanFilesAsync(previousManifest, newManifest, _settingsService.Settings.GamePath);
+            _logger.LogInformation("Switched build {From} -> {To}; removed {Count} file(s) of the previous build", previousSlug, buildSlug, removed.Count);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Could not remove the previous build's files after switching to {Build}", buildSlug);
+        }
+    }
+
+    /// <summary>
+    /// False while a download runs, for a slug BuildsConfig doesn't list and for the active build,
+    /// so the confirmation is never shown for a switch that cannot run.
+    /// </summary>
+    private bool CanSwitchBuild(string? buildSlug) =>
+        !IsDownloading
+        && buildSlug is not null
+        && BuildsConfig.Slugs.Contains(buildSlug)
+        && buildSlug != _settingsService.Settings.ActiveBuild;
 
     private static string GetDownloadPendingMarkerPath(string gamePath) =>
         System.IO.Path.Combine(gamePath, DownloadPendingMarkerName);
