@@ -1,11 +1,14 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
+using System.Windows.Navigation;
 using Microsoft.Extensions.DependencyInjection;
 using RenbeNia.ViewModels;
+using RenbeNia.Views.Pages;
 using RenbeNia.Views.Windows;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
@@ -35,6 +38,7 @@ public partial class MainWindow : Window
         _snackbarService = snackbarService;
 
         DataContext = _viewModel;
+        SlideContent.Children.Add(new Frame { NavigationUIVisibility = NavigationUIVisibility.Hidden, Content = new DashboardPage(_viewModel) });
 
         _snackbarService.SetSnackbarPresenter(SnackbarPresenter);
 

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using RenbeNia.ViewModels;
+using RenbeNia.Views.Pages;
 using Wpf.Ui.Controls;
 
 namespace RenbeNia.Views.Windows
@@ -19,6 +20,7 @@ namespace RenbeNia.Views.Windows
         {
             InitializeComponent();
             DataContext = settingsViewModel;
+            SettingsFrame.Content = new SettingsPage(settingsViewModel);
             _dashboardViewModel = dashboardViewModel;
             // The flag suppresses the Checked handler while the initial value is set, so opening
             // the window never re-applies the current setting.
