@@ -140,7 +140,7 @@ public partial class App
             .OnBeforeUninstallFastCallback(_ =>
             {
                 // Remove the launcher's registry settings on uninstall.
-                try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\BrataVia\Launcher", throwOnMissingSubKey: false); }
+                try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(AppConfig.RegistryKey, throwOnMissingSubKey: false); }
                 catch { }
             })
             .Run();
