@@ -1094,10 +1094,12 @@ public partial class DashboardViewModel : ObservableObject
             if (retryAfterBlock)
             {
                 // Queued at Background priority so it runs after this call has fully returned.
-                // Reuses the folder because the user already chose it.
+                // Reuses the folder because the user already chose it. A blocked switch is retried
+                // as a switch, so the previous build's own files are still removed.
+                var isSwitch = buildSlug is not null && buildSlug != _settingsService.Settings.ActiveBuild;
                 Application.Current?.Dispatcher.BeginInvoke(
                     System.Windows.Threading.DispatcherPriority.Background,
-                    new Action(() => _ = DownloadGameAsync(buildSlug, reuseLocation: true)));
+                    new Action(() => _ = isSwitch ? SwitchBuildAsync(buildSlug!) : DownloadGameAsync(buildSlug, reuseLocation: true)));
             }
         }
     }
