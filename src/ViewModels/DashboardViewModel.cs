@@ -234,11 +234,14 @@ public partial class DashboardViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Only a change of GamePath starts a new status check. The comparison ignores case, so
-    /// "C:\Games" and "c:\games" count as the same folder.
+    /// Every change takes the saved nickname, so a name edited in Settings is not written back by
+    /// the next launch. Only a change of GamePath starts a new status check. The comparison ignores
+    /// case, so "C:\Games" and "c:\games" count as the same folder.
     /// </summary>
     private void OnSettingsServiceChanged()
     {
+        RunOnUiThread(() => Nickname = _settingsService.Settings.Nickname);
+
         var newPath = _settingsService.Settings.GamePath;
         if (string.Equals(newPath, _lastSeenGamePath, StringComparison.OrdinalIgnoreCase))
         {
@@ -1913,8 +1916,9 @@ public partial class DashboardViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Checks for a launcher update after a 2 s delay and asks before applying. An error sets the
-    /// idle status again. When an update is applied, the CEF announcement is skipped.
+    /// Checks for a launcher update after a 2 s delay, when AutoUpdate is on, and asks before
+    /// applying. An error sets the idle status again. When an update is applied, the CEF
+    /// announcement is skipped.
     /// </summary>
     private async Task CheckForLauncherUpdateAsync()
     {
@@ -1924,7 +1928,10 @@ public partial class DashboardViewModel : ObservableObject
             // Brief delay so the main window has finished initialising before the update prompt appears.
             await Task.Delay(2000);
 
-            var updateResult = await _launcherUpdate.CheckForUpdateAsync();
+            // With AutoUpdate off no check is made, and the run goes on as if none were found.
+            var updateResult = _settingsService.Settings.AutoUpdate
+                ? await _launcherUpdate.CheckForUpdateAsync()
+                : new UpdateCheckResult { UpdateAvailable = false };
 
             if (updateResult.UpdateAvailable)
             {
