@@ -75,6 +75,7 @@ public class BuildSwitchTests : IDisposable
         Assert.Equal("graphics", settings.Values["ActiveBuild"]);
         Assert.Equal("3.1.0", settings.Settings.InstalledBuilds["graphics"]);
         Assert.Equal("3.1.0", (await manifests.GetLocalManifestAsync("graphics"))!.Version);
+        Assert.Equal("3.0.0", (await manifests.GetLocalManifestAsync("standard"))!.Version);
     }
 
     [Fact]

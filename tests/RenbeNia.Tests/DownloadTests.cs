@@ -37,7 +37,7 @@ public class DownloadTests : IDisposable
             await LoopbackHttpServer.RespondAsync(context, 200, Content);
         });
         _service = new ChunkedDownloadService(new HttpClient(), NullLogger<ChunkedDownloadService>.Instance,
-            new ChunkedDownloadOptions { ChunkSize = 1024, RetryDelay = TimeSpan.Zero });
+            new ChunkedDownloadOptions { ChunkSize = 1024, RetryDelay = TimeSpan.FromMilliseconds(100) });
     }
 
     private Uri FileUrl => new(_server.Url + "/file");
@@ -162,11 +162,13 @@ public class DownloadTests : IDisposable
     public async Task Refused_connection_is_retried_and_then_reported()
     {
         var url = new Uri($"http://127.0.0.1:{LoopbackHttpServer.FreeTcpPort()}/file");
+        var started = DateTime.UtcNow;
 
         var result = await _service.DownloadWithResumeAsync(url, Destination, Content.Length, ContentHash);
 
         Assert.False(result.Success);
         Assert.False(result.SecurityBlocked);
+        Assert.True(DateTime.UtcNow - started >= _service.Options.MaxRetries * _service.Options.RetryDelay);
     }
 
     public void Dispose()

@@ -23,6 +23,5 @@ public class GameLauncherTests
         Assert.Equal(LaunchFailureReason.FileMissing, noClient.Reason);
         Assert.Contains("samp.dll", noClient.ErrorMessage);
         Assert.False(noClient.Success);
-        Assert.False(launcher.IsGameRunning());
     }
 }

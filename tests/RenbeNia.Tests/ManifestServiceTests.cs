@@ -88,15 +88,5 @@ public class ManifestServiceTests : IDisposable
         Assert.Equal(new[] { "extra/mod.asi" }, orphans);
     }
 
-    [Fact]
-    public async Task Local_manifest_is_kept_per_build()
-    {
-        var service = Service();
-        await service.SaveLocalManifestAsync(Manifest(("a", "a")) with { Version = "2.0.0" }, "graphics");
-
-        Assert.Equal("2.0.0", (await service.GetLocalManifestAsync("graphics"))!.Version);
-        Assert.Null(await service.GetLocalManifestAsync("standard"));
-    }
-
     public void Dispose() => _game.Dispose();
 }

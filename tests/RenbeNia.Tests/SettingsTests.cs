@@ -11,6 +11,7 @@ public class SettingsTests : IDisposable
     {
         var first = new DictionarySettingsService();
         await first.LoadAsync();
+        Assert.True(Guid.TryParse((string)first.Values["InstallId"], out _));
         var s = first.Settings;
         s.GamePath = _game.Path;
         s.Nickname = "Taras_Bulba";
@@ -58,17 +59,6 @@ public class SettingsTests : IDisposable
 
         Assert.Equal("1.9.0", service.Settings.InstalledBuilds["standard"]);
         Assert.Contains("\"standard\":\"1.9.0\"", (string)service.Values["InstalledBuilds"]);
-    }
-
-    [Fact]
-    public async Task Missing_install_id_is_generated_and_written()
-    {
-        var service = new DictionarySettingsService();
-
-        await service.LoadAsync();
-
-        Assert.True(Guid.TryParse(service.Settings.InstallId, out _));
-        Assert.Equal(service.Settings.InstallId, service.Values["InstallId"]);
     }
 
     public void Dispose() => _game.Dispose();

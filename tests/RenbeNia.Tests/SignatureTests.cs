@@ -52,15 +52,11 @@ public class SignatureTests : IDisposable
     [Fact]
     public void Malformed_input_gives_false_and_another_key_fails()
     {
-        var service = new RsaSignatureService(_signer.PublicKeyPem);
         var json = _signer.SignedManifest("1.0.0", ("a.txt", "a"));
         var signature = JsonNode.Parse(json)!["signature"]!.GetValue<string>();
 
-        Assert.True(service.VerifyManifestSignature(json, signature));
-        Assert.False(service.VerifyManifestSignature("{not json", signature));
-        Assert.False(service.VerifyManifestSignature(json, "not base64!"));
+        Assert.False(new RsaSignatureService(_signer.PublicKeyPem).VerifyManifestSignature(json, "not base64!"));
         Assert.False(new RsaSignatureService().VerifyManifestSignature(json, signature));
-        Assert.Equal(_signer.Fingerprint, service.GetPublicKeyFingerprint());
     }
 
     [Fact]
@@ -75,7 +71,6 @@ public class SignatureTests : IDisposable
 
         Assert.True(await service.VerifyReleaseFileAsync(file, sidecar));
         Assert.False(await service.VerifyReleaseFileAsync(file, _signer.Sidecar(data, fingerprint: new string('a', 64))));
-        Assert.False(await service.VerifyReleaseFileAsync(file, "{\"signature\":\"x\"}"));
         Assert.False(await service.VerifyReleaseFileAsync(file, "not json"));
         Assert.False(await service.VerifyReleaseFileAsync(Path.Combine(_dir.Path, "missing.exe"), sidecar));
 

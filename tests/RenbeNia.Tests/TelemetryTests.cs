@@ -91,6 +91,21 @@ public class TelemetryTests : IDisposable
     }
 
     [Fact]
+    public async Task Log_upload_posts_the_body_with_its_hash_and_signature()
+    {
+        var body = "{\"batch\":[]}"u8.ToArray();
+        using var client = new SigningHttpClient(new HttpClient());
+
+        using var response = await client.PostAsync(_server.Url + "/logs", new MemoryStream(body), default);
+
+        var request = Assert.Single(_server.Requests);
+        Assert.Equal(body, request.Body);
+        Assert.Equal(TestSigner.Sha256Bytes(body), request.Headers[TelemetrySigner.BodyHashHeader]);
+        Assert.NotNull(request.Headers[TelemetrySigner.TimestampHeader]);
+        Assert.NotNull(request.Headers[TelemetrySigner.SignatureHeader]);
+    }
+
+    [Fact]
     public void Signature_is_an_hmac_over_timestamp_and_body_hash_with_bearer_only_for_a_key()
     {
         var body = "{\"batch\":[]}"u8.ToArray();
