@@ -14,24 +14,27 @@ public class IntegrityTests : IDisposable
         new() { Path = path, Hash = TestSigner.Sha256(content), Size = content.Length, Component = component };
 
     [Fact]
-    public async Task Verify_reports_valid_missing_and_corrupted_files_and_lists_the_last_two_for_repair()
+    public async Task Verify_reports_valid_missing_corrupted_and_unreadable_files_and_lists_all_but_the_valid_for_repair()
     {
         _game.Write("ok.dat", "good");
         _game.Write("wrong-size.dat", "much longer content");
         _game.Write("wrong-hash.dat", "evil");
+        _game.Write("locked.dat", "good");
+        // Held open with no sharing, so the hash cannot read it though its size is right.
+        using var locked = new FileStream(Path.Combine(_game.Path, "locked.dat"), FileMode.Open, FileAccess.Read, FileShare.None);
         var manifest = new GameManifest
         {
             Version = "1.0.0",
-            Files = new[] { Entry("ok.dat", "good"), Entry("wrong-size.dat", "short"), Entry("wrong-hash.dat", "good"), Entry("gone.dat", "x"), Entry("sa.log", "log") },
+            Files = new[] { Entry("ok.dat", "good"), Entry("wrong-size.dat", "short"), Entry("wrong-hash.dat", "good"), Entry("gone.dat", "x"), Entry("sa.log", "log"), Entry("locked.dat", "good") },
         };
 
         var report = await new IntegrityService(NullLogger<IntegrityService>.Instance).VerifyIntegrityAsync(_game.Path, manifest);
 
-        Assert.Equal(4, report.TotalFiles);
+        Assert.Equal(5, report.TotalFiles);
         Assert.Equal(1, report.ValidFiles);
-        Assert.Equal(2, report.CorruptedFiles);
+        Assert.Equal(3, report.CorruptedFiles);
         Assert.Equal(1, report.MissingFiles);
-        Assert.Equal(new[] { "gone.dat", "wrong-hash.dat", "wrong-size.dat" }, report.FilesToRepair.Select(f => f.Path).Order());
+        Assert.Equal(new[] { "gone.dat", "locked.dat", "wrong-hash.dat", "wrong-size.dat" }, report.FilesToRepair.Select(f => f.Path).Order());
     }
 
     [Fact]

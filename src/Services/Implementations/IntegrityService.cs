@@ -71,10 +71,11 @@ public class IntegrityService : IIntegrityService
                                 missingCount++;
                                 filesToRepair.Add(file);
                                 break;
-                            // Size and hash mismatches both count as corrupted. Only Valid,
-                            // Missing and these two statuses change the counts.
+                            // Size and hash mismatches and files that cannot be read all count
+                            // as corrupted and are listed for repair.
                             case IntegrityStatus.SizeMismatch:
                             case IntegrityStatus.HashMismatch:
+                            case IntegrityStatus.NeedsRepair:
                                 corruptedCount++;
                                 filesToRepair.Add(file);
                                 break;
@@ -216,11 +217,11 @@ public class IntegrityService : IIntegrityService
                 return IntegrityStatus.HashMismatch;
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Failed to compute hash for: {Path}", file.Path);
             // A file that cannot be read is reported as needing repair instead of failing the
-            // whole check.
+            // whole check; cancellation still ends the check.
             return IntegrityStatus.NeedsRepair;
         }
 
