@@ -84,7 +84,8 @@ public class BuildSwitchTests : IDisposable
         _manifests["graphics"] = _signer.SignedManifest("3.1.0", ("missing-blob.bin", "never served"));
         var settings = new DictionarySettingsService();
         settings.Settings.GamePath = _game.Path;
-        var storage = new R2StorageProvider(new HttpClient(), NullLogger<R2StorageProvider>.Instance, _server.Url + "/api/v1", _server.Url);
+        // The API-hosted provider: blobs come from its download base.
+        var storage = new NginxStorageProvider(new HttpClient(), NullLogger<NginxStorageProvider>.Instance, _server.Url + "/api/v1", _server.Url + "/files");
         var switcher = new BuildSwitcherService(
             new ManifestService(storage, new HttpClient(), NullLogger<ManifestService>.Instance,
                 new RsaSignatureService(_signer.PublicKeyPem), settings, localManifestDirectory: _game.Path),
@@ -95,6 +96,7 @@ public class BuildSwitchTests : IDisposable
         var failure = await Assert.ThrowsAsync<IOException>(() => switcher.SwitchToBuildAsync("graphics"));
 
         Assert.Contains("404", failure.Message);
+        Assert.Contains(_server.Requests, r => r.Path == "/files/" + TestSigner.Sha256("never served"));
         Assert.Equal("standard", settings.Settings.ActiveBuild);
         Assert.False(settings.Values.ContainsKey("ActiveBuild"));
     }

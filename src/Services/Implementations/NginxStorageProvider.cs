@@ -42,7 +42,7 @@ namespace RenbeNia.Services.Implementations
 
         public Task<Uri> GetDownloadUrlAsync(string fileHash, CancellationToken ct = default)
         {
-            var url = new Uri($"{_apiBaseUrl}/files/{fileHash.ToLowerInvariant()}");
+            var url = new Uri($"{_downloadBaseUrl}/{fileHash.ToLowerInvariant()}");
             // fileHash[..8] throws for hashes shorter than eight characters.
             _logger.LogDebug("Generated download URL for hash {Hash}: {Url}", fileHash[..8], url);
             return Task.FromResult(url);
