@@ -291,7 +291,11 @@ public partial class App
         await loadingWindow.FadeOutAndCloseAsync(TimeSpan.FromMilliseconds(300));
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    /// <summary>
+    /// Waits for the flush and the host's stop here, so the exit goes on only after them: an await
+    /// would return to WPF, which then shuts the dispatcher down before the rest runs.
+    /// </summary>
+    protected override void OnExit(ExitEventArgs e)
     {
         try
         {
@@ -299,9 +303,10 @@ public partial class App
             if (telemetry != null)
             {
                 telemetry.EndSession();
-                // Flushing is capped at 3 s so a slow telemetry endpoint cannot hold the exit.
+                // Flushing is capped at 3 s so a slow telemetry endpoint cannot hold the exit. It
+                // runs off the UI thread, so the wait cannot block its own continuations.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-                await telemetry.FlushAsync(cts.Token);
+                Task.Run(() => telemetry.FlushAsync(cts.Token)).GetAwaiter().GetResult();
             }
         }
         catch (Exception ex)
@@ -311,7 +316,7 @@ public partial class App
 
         // The host is stopped and disposed after the telemetry flush because the telemetry service
         // comes from this container.
-        await _host.StopAsync();
+        Task.Run(() => _host.StopAsync()).GetAwaiter().GetResult();
         _host.Dispose();
         Log.CloseAndFlush();
         base.OnExit(e);
