@@ -1089,8 +1089,11 @@ public partial class DashboardViewModel : ObservableObject
             _downloadCts?.Dispose();
             _downloadCts = null;
             // Runs after every outcome, including errors and cancellation, and sets the status
-            // again from what is on disk.
+            // again from what is on disk. An error set above is shown again afterwards, so the
+            // user still sees why the download failed.
+            var error = StatusKind == GameStatusKind.Error ? (StatusMessage, StatusSubtitle) : default;
             await CheckGameStatusAsync();
+            if (error.StatusMessage is not null) SetStatus(GameStatusKind.Error, error.StatusMessage, error.StatusSubtitle);
 
             // Deferred until IsDownloading is false, so the retry isn't stopped by
             // the re-entry guard at the top of DownloadGameAsync.
