@@ -74,10 +74,12 @@ public sealed class NewsImageUrlConverter : IValueConverter
 
     /// <summary>
     /// GetOrAdd may run the factory twice under contention, but only one task is stored and
-    /// returned.
+    /// returned. A load that finished before GetOrAdd stored its task is removed here, as its own
+    /// removal ran too early.
     /// </summary>
-    private static Task<BitmapImage?> EnsureLoadedAsync(string url) =>
-        InFlight.GetOrAdd(url, static u => Task.Run(async () =>
+    private static Task<BitmapImage?> EnsureLoadedAsync(string url)
+    {
+        var task = InFlight.GetOrAdd(url, static u => Task.Run(async () =>
         {
             try
             {
@@ -116,6 +118,9 @@ public sealed class NewsImageUrlConverter : IValueConverter
                 InFlight.TryRemove(u, out _);
             }
         }));
+        if (task.IsCompleted) InFlight.TryRemove(new KeyValuePair<string, Task<BitmapImage?>>(url, task));
+        return task;
+    }
 
     // Once a bitmap lands in the cache, re-evaluates the Source binding of every Image in
     // the app's windows on the dispatcher so images whose first Convert call returned null

@@ -198,8 +198,8 @@ namespace RenbeNia.ViewModels
         }
 
         /// <summary>
-        /// Captures GamePath once, so a change during the scan does not mix sizes; a later call
-        /// overwrites the result.
+        /// Captures GamePath once, so a change during the scan does not mix sizes; a scan whose path
+        /// is no longer the current one leaves the result to the later call.
         /// </summary>
         private async Task RefreshGameFolderSizeAsync()
         {
@@ -238,7 +238,7 @@ namespace RenbeNia.ViewModels
 
                 // The continuation resumes on the captured context, so the bound property is set
                 // on the UI thread.
-                GameFolderSize = FormatSize(size);
+                if (path == GamePath) GameFolderSize = FormatSize(size);
             }
             catch (Exception ex)
             {

@@ -229,7 +229,7 @@ public class VelopackUpdateService : ILauncherUpdateService
                 var headRequest = new HttpRequestMessage(HttpMethod.Head, setupUrl);
                 // Only the status is checked; any non-success response switches to the generic
                 // Setup.exe name.
-                var headResponse = await client.SendAsync(headRequest);
+                var headResponse = await client.SendAsync(headRequest, ct);
                 
                 if (!headResponse.IsSuccessStatusCode)
                 {
@@ -242,7 +242,7 @@ public class VelopackUpdateService : ILauncherUpdateService
                 progress?.Report(new LauncherUpdateProgress { ProgressPercent = 10, Status = "Завантаження..." });
                 
                 // Download in memory first to check size
-                var fileBytes = await client.GetByteArrayAsync(setupUrl);
+                var fileBytes = await client.GetByteArrayAsync(setupUrl, ct);
                 _logger.LogInformation("Downloaded {Size} bytes", fileBytes.Length);
                 
                 // Files under 100000 bytes are treated as a server error page rather than an
@@ -274,7 +274,7 @@ public class VelopackUpdateService : ILauncherUpdateService
                 string sig;
                 try
                 {
-                    sig = await client.GetStringAsync(sigUrl);
+                    sig = await client.GetStringAsync(sigUrl, ct);
                 }
                 catch (Exception sigEx)
                 {

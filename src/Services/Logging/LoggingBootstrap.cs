@@ -198,7 +198,7 @@ public static class LoggingBootstrap
     private sealed class UsersPathMaskingOperator : RegexMaskingOperator
     {
         public UsersPathMaskingOperator()
-            : base(@"(?<=\\Users\\)[^\\]+", System.Text.RegularExpressions.RegexOptions.IgnoreCase) { }
+            : base(@"(?<=\\Users\\)[^\\\r\n]+", System.Text.RegularExpressions.RegexOptions.IgnoreCase) { }
     }
 }
 
@@ -206,7 +206,7 @@ public static class LoggingBootstrap
 public static class LogScrubber
 {
     private static readonly Regex UsersSegment = new(
-        @"(?<=\\Users\\)[^\\]+",
+        @"(?<=\\Users\\)[^\\\r\n]+",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static string? Scrub(string? input)

@@ -36,11 +36,16 @@ namespace RenbeNia.Views.Windows
                 return;
             }
             bool enabled = CefToggle.IsChecked == true;
-            // The command is skipped when it refuses the new value, which leaves the toggle
-            // showing a state that was not applied.
-            if (_dashboardViewModel.ApplyCefToggleCommand.CanExecute(enabled))
+            // While a download or another toggle runs nothing is applied, so the toggle goes back.
+            if (!_dashboardViewModel.IsDownloading && _dashboardViewModel.ApplyCefToggleCommand.CanExecute(enabled))
             {
                 _dashboardViewModel.ApplyCefToggleCommand.Execute(enabled);
+            }
+            else
+            {
+                _initializingCefToggle = true;
+                CefToggle.IsChecked = !enabled;
+                _initializingCefToggle = false;
             }
         }
 
