@@ -1,3 +1,0 @@
-using SystemBinding = System.Runtime.CompilerServices;
-
-[assembly: SystemBinding::InternalsVisibleTo("RenbeNia.Tests")]
