@@ -18,7 +18,7 @@ public class LauncherSettings
     /// 7777 is the usual SA-MP port and matches the port the query service uses.
     /// </summary>
     [JsonPropertyName("serverPort")]
-    public int ServerPort { get; set; } = 7777;
+    public int ServerPort { get; set; } = AppConfig.ServerPort;
 
     [JsonPropertyName("autoUpdate")]
     public bool AutoUpdate { get; set; } = true;

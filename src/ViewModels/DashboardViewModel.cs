@@ -721,7 +721,7 @@ public partial class DashboardViewModel : ObservableObject
             {
                 NickName = Nickname,
                 ServerIp = "samp.game-server.example",
-                ServerPort = 7777,
+                ServerPort = AppConfig.ServerPort,
                 GamePath = settings.GamePath,
                 Password = enteredPassword
             };

@@ -35,7 +35,7 @@ public class SampQueryService : IServerQueryService, IDisposable
         return Task.Run(() =>
         {
             // Query timeout is 3000 ms; a null result means no answer and is treated as offline.
-            var r = SampQueryClient.Query("samp.game-server.example", 7777, 3000);
+            var r = SampQueryClient.Query("samp.game-server.example", AppConfig.ServerPort, 3000);
             if (r != null)
             {
                 _lastStatus = new ServerStatus
@@ -97,7 +97,7 @@ public class SampQueryService : IServerQueryService, IDisposable
             _logger.LogInformation("Started server status polling");
             // Offline back-off doubles from 8000 ms: 16000, then 30000 ms as the cap. One online
             // reply resets it to 8000.
-            int delay = 8000;
+            int delay = AppConfig.ServerPollIntervalMs;
             while (!ct.IsCancellationRequested)
             {
                 var status = await GetServerStatusAsync(ct);
@@ -107,7 +107,7 @@ public class SampQueryService : IServerQueryService, IDisposable
 
                 // Back off while offline so a dead server doesn't chew UDP/CPU;
                 // snap back to the fast cadence as soon as it answers again.
-                delay = status.IsOnline ? 8000 : Math.Min(delay * 2, 30000);
+                delay = status.IsOnline ? AppConfig.ServerPollIntervalMs : Math.Min(delay * 2, AppConfig.ServerPollBackoffMaxMs);
                 try
                 {
                     await Task.Delay(delay, ct);

@@ -44,7 +44,7 @@ public class RegistrySettingsService : ISettingsService
             GamePath = PathSafety.GetDefaultGamePath(exeDir, PathSafety.IsVelopackInstall(exeDir)),
             Nickname = string.Empty,
             ServerIp = "samp.game-server.example",
-            ServerPort = 7777,
+            ServerPort = AppConfig.ServerPort,
             AutoUpdate = true,
             Theme = "Dark"
         };
@@ -164,7 +164,7 @@ public class RegistrySettingsService : ISettingsService
             // Server address and port are always forced to fixed values and never read from the
             // registry.
             _settings.ServerIp = "samp.game-server.example";
-            _settings.ServerPort = 7777;
+            _settings.ServerPort = AppConfig.ServerPort;
 
             _logger.LogInformation("Settings loaded from registry");
         }
