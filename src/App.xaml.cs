@@ -35,8 +35,9 @@ public partial class App
 
     static IHost BuildHost()
     {
-        return SerilogHostBuilderExtensions.UseSerilog(Host.CreateDefaultBuilder())
-            .ConfigureServices((HostBuilderContext context, IServiceCollection services) =>
+        return Host.CreateDefaultBuilder()
+            .UseSerilog()
+            .ConfigureServices((context, services) =>
                 {
                     // Base HttpClient factory with default settings.
                     services.AddHttpClient();
@@ -299,7 +300,7 @@ public partial class App
     {
         try
         {
-            var telemetry = _host.Services.GetService(typeof(ITelemetryService)) as ITelemetryService;
+            var telemetry = _host.Services.GetService<ITelemetryService>();
             if (telemetry != null)
             {
                 telemetry.EndSession();
