@@ -407,7 +407,7 @@ public partial class DashboardViewModel : ObservableObject
     }
 
     // The components enabled by the current settings — see ComponentPolicy.EnabledComponents.
-    private System.Collections.Generic.ISet<string> EnabledComponents() =>
+    private ISet<string> EnabledComponents() =>
         ComponentPolicy.EnabledComponents(_settingsService.Settings);
 
     // The full manifest as served, minus files whose component the user has
@@ -761,7 +761,7 @@ public partial class DashboardViewModel : ObservableObject
                                 {
                                     // The elevated copy has been started, so this instance exits
                                     // to leave only the elevated one.
-                                    System.Windows.Application.Current.Shutdown();
+                                    Application.Current.Shutdown();
                                     return;
                                 }
                                 SetStatus(GameStatusKind.Warning, "ПОТРІБНІ ПРАВА АДМІНА", "Гра потребує прав адміністратора — див. інструкцію у вікні");
@@ -780,7 +780,7 @@ public partial class DashboardViewModel : ObservableObject
                                     }
                                     if (TryRelaunchAsAdmin())
                                     {
-                                        System.Windows.Application.Current.Shutdown();
+                                        Application.Current.Shutdown();
                                         return;
                                     }
                                 }
@@ -947,8 +947,7 @@ public partial class DashboardViewModel : ObservableObject
             }
             else
             {
-                var chosenPath = await EnsureInstallLocationChosenAsync();
-                gamePath = chosenPath;
+                gamePath = await EnsureInstallLocationChosenAsync();
             }
             if (gamePath is null)
             {
@@ -1173,10 +1172,10 @@ public partial class DashboardViewModel : ObservableObject
         && buildSlug != _settingsService.Settings.ActiveBuild;
 
     private static string GetDownloadPendingMarkerPath(string gamePath) =>
-        System.IO.Path.Combine(gamePath, DownloadPendingMarkerName);
+        Path.Combine(gamePath, DownloadPendingMarkerName);
 
     private static bool IsDownloadInterrupted(string gamePath) =>
-        System.IO.File.Exists(GetDownloadPendingMarkerPath(gamePath));
+        File.Exists(GetDownloadPendingMarkerPath(gamePath));
 
     /// <summary>
     /// The marker's content is only a UTC timestamp. Its presence is the whole signal. Write
@@ -1187,7 +1186,7 @@ public partial class DashboardViewModel : ObservableObject
         try
         {
             Directory.CreateDirectory(gamePath);
-            System.IO.File.WriteAllText(GetDownloadPendingMarkerPath(gamePath), DateTime.UtcNow.ToString("O"));
+            File.WriteAllText(GetDownloadPendingMarkerPath(gamePath), DateTime.UtcNow.ToString("O"));
         }
         catch (Exception ex)
         {
@@ -1204,9 +1203,9 @@ public partial class DashboardViewModel : ObservableObject
         try
         {
             var path = GetDownloadPendingMarkerPath(gamePath);
-            if (System.IO.File.Exists(path))
+            if (File.Exists(path))
             {
-                System.IO.File.Delete(path);
+                File.Delete(path);
             }
         }
         catch (Exception ex)
