@@ -225,15 +225,14 @@ public class RegistrySettingsService : ISettingsService
         {
             SetRegistryValue("GamePath", _settings.GamePath);
             SetRegistryValue("Nickname", _settings.Nickname ?? string.Empty);
-            // The "!= false" form writes 1 for true and 0 otherwise, matching the "== 1" read in
-            // LoadAsync.
-            SetRegistryValue("AutoUpdate", _settings.AutoUpdate != false ? 1 : 0);
-            SetRegistryValue("AlwaysRunAsAdmin", _settings.AlwaysRunAsAdmin != false ? 1 : 0);
+            // Flags are written as 1 or 0, matching the "== 1" read in LoadAsync.
+            SetRegistryValue("AutoUpdate", _settings.AutoUpdate ? 1 : 0);
+            SetRegistryValue("AlwaysRunAsAdmin", _settings.AlwaysRunAsAdmin ? 1 : 0);
             SetRegistryValue("Theme", _settings.Theme ?? "Dark");
             SetRegistryValue("ActiveBuild", _settings.ActiveBuild);
-            SetRegistryValue("TelemetryEnabled", _settings.TelemetryEnabled != false ? 1 : 0);
-            SetRegistryValue("CefEnabled", _settings.CefEnabled != false ? 1 : 0);
-            SetRegistryValue("CefAnnouncementShown", _settings.CefAnnouncementShown != false ? 1 : 0);
+            SetRegistryValue("TelemetryEnabled", _settings.TelemetryEnabled ? 1 : 0);
+            SetRegistryValue("CefEnabled", _settings.CefEnabled ? 1 : 0);
+            SetRegistryValue("CefAnnouncementShown", _settings.CefAnnouncementShown ? 1 : 0);
             // An empty InstallId is not written, so a stored id is never cleared by save.
             if (!string.IsNullOrEmpty(_settings.InstallId))
             {
