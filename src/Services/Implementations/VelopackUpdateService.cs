@@ -69,8 +69,7 @@ public class VelopackUpdateService : ILauncherUpdateService
 
         // Create UpdateManager - it will read Update.exe (installed by Velopack)
         var source = new SimpleWebSource(UpdateUrl);
-        // The two nulls leave Velopack's options and locator at their defaults.
-        _updateManager = new UpdateManager(source, null, null);
+        _updateManager = new UpdateManager(source);
     }
 
     /// <summary>
