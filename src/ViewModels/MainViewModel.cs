@@ -1,10 +1,8 @@
-using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace RenbeNia.ViewModels;
 
-public partial class MainViewModel(
-) : ObservableObject
+public partial class MainViewModel : ObservableObject
 {
     /// <summary>
     /// Default window title; a plain string bound through the generated ApplicationTitle property.
