@@ -85,7 +85,7 @@ namespace RenbeNia.Views.Windows
             if (new ConfirmRestoreWindow { Owner = this }.ShowDialog() == true)
             {
                 Close();
-                ((ICommand)_dashboardViewModel.VerifyFilesCommand).Execute(null);
+                _dashboardViewModel.VerifyFilesCommand.Execute(null);
             }
         }
 
