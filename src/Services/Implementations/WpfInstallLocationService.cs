@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using RenbeNia.Services.Abstractions;
 using RenbeNia.Views.Windows;
 
@@ -19,13 +20,13 @@ public class WpfInstallLocationService : IInstallLocationService
             return System.Windows.Application.Current.Dispatcher.Invoke(SelectAsync);
         }
 
-        var launcher = App.Services.GetService(typeof(MainWindow)) as MainWindow;
+        var mainWindow = App.Services.GetService<MainWindow>();
         var window = new InstallLocationWindow();
         // Without a main window the dialog is shown unowned and no blur is applied.
-        if (launcher != null)
+        if (mainWindow != null)
         {
-            window.Owner = launcher;
-            launcher.SetModalBlur(true);
+            window.Owner = mainWindow;
+            mainWindow.SetModalBlur(true);
         }
 
         try
@@ -37,7 +38,7 @@ public class WpfInstallLocationService : IInstallLocationService
         {
             // The blur is removed even if the dialog throws, so the launcher is never left
             // blurred.
-            launcher?.SetModalBlur(false);
+            mainWindow?.SetModalBlur(false);
         }
     }
 }

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using RenbeNia.Services.Abstractions;
 using RenbeNia.Views.Windows;
 
@@ -17,12 +18,12 @@ public class WpfPasswordPromptService : IPasswordPromptService
             return System.Windows.Application.Current.Dispatcher.Invoke(Prompt);
         }
 
-        var launcher = App.Services.GetService(typeof(MainWindow)) as MainWindow;
+        var mainWindow = App.Services.GetService<MainWindow>();
         var window = new PasswordPromptWindow();
-        if (launcher != null)
+        if (mainWindow != null)
         {
-            window.Owner = launcher;
-            launcher.SetModalBlur(true);
+            window.Owner = mainWindow;
+            mainWindow.SetModalBlur(true);
         }
 
         try
@@ -32,7 +33,7 @@ public class WpfPasswordPromptService : IPasswordPromptService
         finally
         {
             // Clearing the blur in finally keeps the launcher usable if the prompt throws.
-            launcher?.SetModalBlur(false);
+            mainWindow?.SetModalBlur(false);
         }
     }
 }
