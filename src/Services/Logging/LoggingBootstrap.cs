@@ -38,7 +38,7 @@ public static class LoggingBootstrap
         // Resolve the first candidate log directory that's actually writable.
         _logDir = ResolveWritableLogDir();
 
-        var telemetry = new LoggerConfiguration()
+        var configuration = new LoggerConfiguration()
             .MinimumLevel.ControlledBy(LevelSwitch)
             .Enrich.FromLogContext()
             .Enrich.With<InsertIdEnricher>()
@@ -71,7 +71,7 @@ public static class LoggingBootstrap
 
         // Only Warning and above reach the HTTP buffer. With 5,242,880-byte files and 31 retained,
         // the spool holds at most about 155 MB before the oldest buffer files are dropped.
-        telemetry = telemetry.WriteTo.DurableHttpUsingFileSizeRolledBuffers(
+        configuration = configuration.WriteTo.DurableHttpUsingFileSizeRolledBuffers(
             requestUri: Endpoint,
             bufferBaseFileName: spoolDir,
             bufferFileSizeLimitBytes: 5_242_880,
@@ -87,7 +87,7 @@ public static class LoggingBootstrap
             restrictedToMinimumLevel: LogEventLevel.Warning,
             httpClient: new SigningHttpClient());
 
-        Log.Logger = telemetry.CreateLogger();
+        Log.Logger = configuration.CreateLogger();
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ public static class LoggingBootstrap
             Directory.CreateDirectory(dir);
             var sb = new StringBuilder();
             sb.AppendLine($"RenbeNia crash — {DateTime.UtcNow:O}");
-            sb.AppendLine("Version: 1.0.0");
+            sb.AppendLine($"Version: {AppConfig.AppVersion}");
             sb.AppendLine();
             sb.AppendLine(ex?.ToString() ?? "(no exception object)");
             sb.AppendLine();
@@ -198,7 +198,7 @@ public static class LoggingBootstrap
     private sealed class UsersPathMaskingOperator : RegexMaskingOperator
     {
         public UsersPathMaskingOperator()
-            : base(@"(?<=\\Users\\)[^\\\r\n]+", System.Text.RegularExpressions.RegexOptions.IgnoreCase) { }
+            : base(@"(?<=\\Users\\)[^\\\r\n]+", RegexOptions.IgnoreCase) { }
     }
 }
 
