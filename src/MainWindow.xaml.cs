@@ -184,7 +184,7 @@ public partial class MainWindow : Window
     }
 
     private static void AddAnim(Storyboard sb, DependencyObject target, string path,
-        double from, double to, Duration duration, System.Windows.Media.Animation.IEasingFunction easing)
+        double from, double to, Duration duration, IEasingFunction easing)
     {
         var da = new DoubleAnimation(from, to, duration) { EasingFunction = easing };
         Storyboard.SetTarget(da, target);

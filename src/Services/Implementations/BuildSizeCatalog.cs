@@ -45,10 +45,10 @@ public class BuildSizeCatalog : IBuildSizeCatalog
         {
             try
             {
-                var m = await _manifestService.GetLatestManifestAsync(build.Slug, ct).ConfigureAwait(false);
+                var manifest = await _manifestService.GetLatestManifestAsync(build.Slug, ct).ConfigureAwait(false);
                 // Widening to long? keeps a real zero size apart from null, which means the fetch
                 // failed.
-                return (build.Slug, (long?)m.TotalDownloadSize);
+                return (build.Slug, (long?)manifest.TotalDownloadSize);
             }
             catch (Exception ex)
             {
