@@ -63,7 +63,7 @@ public sealed class TelemetryLogBatchFormatter : IBatchFormatter
     /// Events are assumed to be already serialized JSON objects; they are joined as-is into the
     /// batch array.
     /// </summary>
-    public void Format(System.Collections.Generic.IEnumerable<string> logEvents, TextWriter output)
+    public void Format(IEnumerable<string> logEvents, TextWriter output)
     {
         output.Write("{\"batch\":[");
         var first = true;
